@@ -734,8 +734,12 @@ namespace Myelination
 				}
 			}
 
+			// The exit waits until Load and the window's creation have finished.
 			if (QuitNow)
-				Application.Exit();
+			{
+				this.BeginInvoke(new MethodInvoker(Application.Exit));
+				return;
+			}
 
 			UpdatePatientList();
 			Application.DoEvents();
@@ -2180,7 +2184,7 @@ namespace Myelination
 		{
 			// The ini sits beside the executable with ".exe" replaced by ".ini". Each line is
 			// key=value, and only the text up to any second '=' is read as the value.
-			FileInfo OptionsFile = new FileInfo(Application.ExecutablePath.ToLower().Replace(".exe", ".ini"));
+			FileInfo OptionsFile = new FileInfo(Application.ExecutablePath.Replace(".exe", ".ini"));
 			if (!OptionsFile.Exists)
 				return;
 
@@ -2451,7 +2455,7 @@ namespace Myelination
 		/// </summary>
 		private void SaveOptions()
 		{
-			FileInfo OptionsFile = new FileInfo(Application.ExecutablePath.ToLower().Replace(".exe", ".ini"));
+			FileInfo OptionsFile = new FileInfo(Application.ExecutablePath.Replace(".exe", ".ini"));
             string SHash = "";
 			string STitle = "";
 			string SCommentMode="";

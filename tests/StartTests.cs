@@ -1,0 +1,53 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using NUnit.Framework;
+
+namespace Myelination.Tests
+{
+	[TestFixture]
+	public class StartTests : ViewerTest
+	{
+		[Test]
+		public void RefusedKeyListsStandardCaseAndAsksToClose()
+		{
+			this.Slices("!3m_Alpha", "Ax T1", "0001");
+			this.Slices("1y_Beta", "Sag T2", "0001");
+
+			this.Start("SeriesOrder=Cor,Sag T2", "Hash=" + RefusedHash);
+
+			CollectionAssert.AreEqual(new string[] { "Alpha" }, this.ListTexts());
+			string[] Menu = new string[3];
+			for (int i=0; i<3; i++)
+				Menu[i] = ((ContextMenu)this.Get("SeriesMenu")).MenuItems[i].Text;
+			CollectionAssert.AreEqual(new string[] { "Cor", "Sag T2", "Ax T1" }, Menu);
+		}
+
+		[Test]
+		public void SplashShowsPictureAndClosesItself()
+		{
+			this.Slices("!3m_Alpha", "Ax T1", "0001");
+			using (Bitmap Picture = new Bitmap(120, 80))
+				Picture.Save("splash.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+			this.Remember(Path.GetFullPath("splash.jpg"));
+
+			this.Start("Hash=" + RefusedHash.Substring(0, 48) + "00000000FE");
+
+			Splash Shown = this.Form.InitSplash;
+			Assert.IsNotNull(Shown);
+			Assert.IsTrue(Shown.Visible);
+			Assert.AreEqual(new Size(120, 80), Shown.ClientSize);
+			this.Pump(1500);
+			Assert.IsFalse(Shown.Visible, "closed after a second");
+		}
+
+		[Test]
+		public void MarkedKeyOpensNoSplash()
+		{
+			this.Slices("!3m_Alpha", "Ax T1", "0001");
+			this.Start("Hash=" + NoSplashHash);
+			Assert.IsNull(this.Form.InitSplash);
+		}
+	}
+}
