@@ -988,11 +988,11 @@ namespace Myelination
 		/// </summary>
 		private stSeries LoadSeries(stPatient Pat, string SerName)
 		{
-			string Key = Pat.Dir+"\\"+SerName;
+			string Key = Pat.Dir+"/"+SerName;
             if (ImLookup[Key] != null)
 				return (stSeries)ImLookup[Key];
 
-			string FullPath = Application.StartupPath + "\\" + Key;
+			string FullPath = Application.StartupPath + "/" + Key;
 			DirectoryInfo ThisDir = new DirectoryInfo(FullPath);
 			if (!ThisDir.Exists)
 			{
@@ -1027,7 +1027,7 @@ namespace Myelination
 			string PatName = Treat.PatientName;
 			if (PatName[0] == '!')
 				PatName = PatName.TrimStart(new char[]{'!'});
-			FileInfo PatCommFile = new FileInfo(Application.StartupPath +"\\"+PatName+".txt");
+			FileInfo PatCommFile = new FileInfo(Application.StartupPath +"/"+PatName+".txt");
 			if (PatCommFile.Exists)
 			{
 				StreamReader r = PatCommFile.OpenText();
@@ -1036,7 +1036,7 @@ namespace Myelination
 			}
 
 				
-			FileInfo CommentFile = new FileInfo(Application.StartupPath + "\\" + Treat.PatientName + "\\" + Treat.SeriesName + ".txt");
+			FileInfo CommentFile = new FileInfo(Application.StartupPath + "/" + Treat.PatientName + "/" + Treat.SeriesName + ".txt");
   			if (CommentFile.Exists)
 			{  
 				StreamReader r = CommentFile.OpenText();
@@ -1047,16 +1047,16 @@ namespace Myelination
 
 			for (int i=1; i<=Treat.Length; i++)
 			{
-				FileInfo t = new FileInfo(FullPath+"\\"+i.ToString("D4")+".jpg");
+				FileInfo t = new FileInfo(FullPath+"/"+i.ToString("D4")+".jpg");
 				if (t.Exists)
 				{
 					// Image.FromFile keeps the file open while the image lives, and cached images
 					// stay for the life of the form.
-					Treat.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"\\"+i.ToString("D4")+".jpg");
+					Treat.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"/"+i.ToString("D4")+".jpg");
 					Treat.Regions[i-1] = 0;
 					Treat.Tips[i-1] = GlobCaption;
 
-					CommentFile = new FileInfo(FullPath+"\\"+i.ToString("D4")+".txt");
+					CommentFile = new FileInfo(FullPath+"/"+i.ToString("D4")+".txt");
   					if (CommentFile.Exists)
 					{  
 						StreamReader r = CommentFile.OpenText();
@@ -1073,16 +1073,16 @@ namespace Myelination
 					for (char j='A'; j<='Z'; j++)
 					{
 
-						CommentFile = new FileInfo(FullPath+"\\"+i.ToString("D4")+"-"+j+".jpg");
+						CommentFile = new FileInfo(FullPath+"/"+i.ToString("D4")+"-"+j+".jpg");
 
 						if (CommentFile.Exists)
 						{
 							Treat.MaxRegion = j;
-							Treat.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"\\"+i.ToString("D4")+"-"+j+".jpg");
+							Treat.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"/"+i.ToString("D4")+"-"+j+".jpg");
 							Treat.Regions[i-1] = j;
 							Treat.Tips[i-1] = GlobCaption;
 
-							CommentFile = new FileInfo(FullPath+"\\"+i.ToString("D4")+"-"+j+".txt");
+							CommentFile = new FileInfo(FullPath+"/"+i.ToString("D4")+"-"+j+".txt");
 							if (CommentFile.Exists)
 							{  
 								StreamReader r = CommentFile.OpenText();
@@ -1683,7 +1683,7 @@ namespace Myelination
 				// Only series that exist for this cell's patient are enabled.
 				foreach (MenuItem Item in SeriesMenu.MenuItems)
 				{
-					DirectoryInfo ThisDir = new DirectoryInfo(Application.StartupPath + "\\" + GetPatient(Index).Dir + "\\" + Item.Text);
+					DirectoryInfo ThisDir = new DirectoryInfo(Application.StartupPath + "/" + GetPatient(Index).Dir + "/" + Item.Text);
 					Item.Enabled = ThisDir.Exists;
 				}
 			
