@@ -1661,6 +1661,14 @@ namespace Myelination
 		}
 		public void Pics_MouseUp(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
+			// Frames map to their picture so SerMenuClick, which compares LastPicBox against Pics,
+			// finds the cell. It is set before the series menu opens, as the chosen item's Click
+			// may run inside Show.
+			LastPicBox = sender;
+			for (int k=0; k<NumX*NumY; k++)
+				if (sender == PicsFake[k])
+					LastPicBox = Pics[k];
+
 			if (e.Button == MouseButtons.Right)
 			{
 				int Index = -1;
@@ -1691,17 +1699,6 @@ namespace Myelination
 
 
 			}
-
-			// Frames map to their picture so SerMenuClick, which compares LastPicBox against Pics,
-			// finds the cell.
-			for (int k=0; k<NumX*NumY; k++)
-				if (sender == PicsFake[k])
-					sender = Pics[k];
-
-            LastPicBox = sender;
-
-				
-			
 		}
 
 		private void SetCommentMode(CommentModeEnum CommentMode)
@@ -2437,10 +2434,11 @@ namespace Myelination
 
 					ToolTipAll[i].SetVisible(true);
 				}
-				this.ResizeBoxes();
 
 
 			}
+			// Every mode places the cells again, so an image hidden under a whole note returns.
+			this.ResizeBoxes();
 			if (InitSplash != null)
 				if (InitSplash.Visible)
 				InitSplash.BringToFront();

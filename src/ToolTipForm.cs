@@ -42,7 +42,7 @@ namespace Myelination
 		/// </summary>
 		public bool Big
 		{
-			get { return this.WholeOnly && (this.NoteText.Text != ""); }
+			get { return this.WholeOnly && (this.NoteText.Text.Length > 0); }
 		}
 
 		public bool Active
@@ -67,7 +67,7 @@ namespace Myelination
 		public void SetVisible(bool NewVisible)
 		{
 			this.WantVisible = NewVisible;
-			this.Visible = NewVisible && (this.NoteText.Text != "");
+			this.Visible = NewVisible && (this.NoteText.Text.Length > 0);
 		}
 
 		/// <summary>

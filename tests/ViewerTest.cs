@@ -83,6 +83,20 @@ namespace Myelination.Tests
 			}
 		}
 
+		/// <summary>
+		/// The usual case set. Standard list by age: Delta (5d), Alpha (3m), Gamma (2y); Beta (1y)
+		/// is on the expanded list only.
+		/// </summary>
+		protected void MakeCases()
+		{
+			this.Slices("!3m_Alpha$Alfa", "Ax T1", "0001", "0002", "0003-A", "0004", "0005-B", "0006");
+			this.Slices("!3m_Alpha$Alfa", "Sag T2", "0001", "0002", "0003");
+			this.Slices("1y_Beta$Bravo", "Ax T1", "0001", "0002", "0003");
+			this.Slices("!2y_Gamma", "Ax T1", "0001", "0002-A", "0003", "0004-B");
+			this.Slices("!2y_Gamma", "Cor T2", "0001", "0002");
+			this.Slices("!5d_Delta", "Ax T1", "0001", "0002");
+		}
+
 		/// <summary>Writes a text file at a path below the exe's folder.</summary>
 		protected void Note(string RelPath, string Text)
 		{
@@ -206,6 +220,11 @@ namespace Myelination.Tests
 				}
 			}
 			return Best;
+		}
+
+		protected string NoteText(ToolTipForm Note)
+		{
+			return ((Control)typeof(ToolTipForm).GetField("NoteText", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Note)).Text;
 		}
 
 		protected MouseEventArgs Mouse(MouseButtons Button, int Y, int Delta)
