@@ -41,8 +41,6 @@ namespace Myelination.Tests
 			Assert.AreEqual("delta case|-|", this.Notes(), "Alpha's second slice has no note");
 
 			this.Item("WholeComments").PerformClick();
-			this.Pump(500);
-			System.Diagnostics.Process.Start("import", "-window root /tmp/try/whole.png").WaitForExit();
 			Assert.IsTrue(this.Form.ToolTipAll[0].Big);
 			Assert.IsFalse(this.Pics(0).Visible, "a whole note hides its image");
 			Assert.Greater(this.Form.ToolTipAll[0].Height, this.Pics(0).Height / 2);

@@ -9,13 +9,21 @@ namespace Myelination.Tests
 	[TestFixture]
 	public class StartTests : ViewerTest
 	{
+		/// <summary>A 120x80 splash.jpg in the current directory.</summary>
+		private void MakeSplash()
+		{
+			using (Bitmap Picture = new Bitmap(120, 80))
+				Picture.Save("splash.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+			this.Remember(Path.GetFullPath("splash.jpg"));
+		}
+
 		[Test]
 		public void RefusedKeyListsStandardCaseAndAsksToClose()
 		{
 			this.Slices("!3m_Alpha", "Ax T1", "0001");
 			this.Slices("1y_Beta", "Sag T2", "0001");
 
-			this.Start("SeriesOrder=Cor,Sag T2", "Hash=" + RefusedHash);
+			this.Start("SeriesOrder=Cor,Sag T2");
 
 			CollectionAssert.AreEqual(new string[] { "Alpha" }, this.ListTexts());
 			string[] Menu = new string[3];
@@ -25,12 +33,39 @@ namespace Myelination.Tests
 		}
 
 		[Test]
+		public void ProgramEndsByItselfOnRefusedKey()
+		{
+			this.Slices("!3m_Alpha", "Ax T1", "0001");
+			this.MakeSplash();
+			string Options = Path.Combine(this.Root, "Myelination.ini");
+			File.WriteAllText(Options, "Hash=" + RefusedHash + "\n");
+			this.Remember(Options);
+
+			System.Diagnostics.ProcessStartInfo Info = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(this.Root, "Myelination.exe") + "\"");
+			Info.UseShellExecute = false;
+			Info.RedirectStandardError = true;
+			System.Diagnostics.Process Program = System.Diagnostics.Process.Start(Info);
+			string Errors = Program.StandardError.ReadToEnd();
+			Assert.IsTrue(Program.WaitForExit(30000));
+			Assert.AreEqual(0, Program.ExitCode, Errors);
+			StringAssert.DoesNotContain("Exception", Errors);
+		}
+
+		[Test]
+		public void FileExitEndsTheProgram()
+		{
+			this.Slices("!3m_Alpha", "Ax T1", "0001");
+			this.Start();
+			this.AllowExit = true;
+			this.Item("Exit").PerformClick();
+			Assert.IsTrue(this.Form.IsDisposed);
+		}
+
+		[Test]
 		public void SplashShowsPictureAndClosesItself()
 		{
 			this.Slices("!3m_Alpha", "Ax T1", "0001");
-			using (Bitmap Picture = new Bitmap(120, 80))
-				Picture.Save("splash.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
-			this.Remember(Path.GetFullPath("splash.jpg"));
+			this.MakeSplash();
 
 			this.Start("Hash=" + RefusedHash.Substring(0, 48) + "00000000FE");
 
