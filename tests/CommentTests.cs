@@ -69,8 +69,8 @@ namespace Myelination.Tests
 
 			// A real right-click on cell 1's note, then a click on the menu's second item.
 			Point At = this.Form.ToolTipAll[1].PointToScreen(new Point(10, 10));
-			System.Diagnostics.Process.Start("sh", "-c 'sleep 0.3; xdotool mousemove " + At.X + " " + At.Y + " click 3; sleep 1; xdotool mousemove " + (At.X+20) + " " + (At.Y+30) + " click 1'");
-			this.Pump(2500);
+			System.Diagnostics.Process.Start("sh", "-c 'sleep 0.3; xdotool mousemove " + At.X + " " + At.Y + " click 3; sleep 2; xdotool mousemove " + (At.X+20) + " " + (At.Y+30) + " sleep 0.3 click 1'");
+			this.Pump(4000);
 
 			Assert.AreEqual("Alpha/Ax T1/0001 Alpha/Sag T2/0001", this.Cell(0) + " " + this.Cell(1));
 		}

@@ -232,10 +232,10 @@ namespace Myelination.Tests
 			return new MouseEventArgs(Button, 1, 10, Y, Delta);
 		}
 
-		/// <summary>Right-clicks a cell or note; a later Escape dismisses the series menu that opens.</summary>
+		/// <summary>Right-clicks a cell or note; a later Escape (again, should the menu open late) dismisses the series menu.</summary>
 		protected void RightClick(object Target)
 		{
-			System.Diagnostics.Process.Start("sh", "-c 'sleep 1; xdotool key Escape'");
+			System.Diagnostics.Process.Start("sh", "-c 'sleep 1; xdotool key Escape; sleep 2; xdotool key Escape'");
 			this.Form.Pics_MouseUp(Target, this.Mouse(MouseButtons.Right, 10, 0));
 		}
 
