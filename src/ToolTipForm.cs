@@ -71,11 +71,14 @@ namespace Myelination
 		}
 
 		/// <summary>
-		/// The font grows with the note as the cell caption's does in HolderForm.Pics_Paint.
+		/// The font grows with the note as the cell caption's does in HolderForm.Pics_Paint. It is
+		/// made again only when its size changes, since every scroll step places the notes.
 		/// </summary>
 		public void UpdateFont()
 		{
-			this.NoteText.Font = new System.Drawing.Font("Arial", 5+this.Width/40f);
+			float Size = 5+this.Width/40f;
+			if ((this.NoteText.Font.Name != "Arial") || (this.NoteText.Font.Size != Size))
+				this.NoteText.Font = new System.Drawing.Font("Arial", Size);
 		}
 
 		private void Note_MouseUp(object sender, System.Windows.Forms.MouseEventArgs e)
