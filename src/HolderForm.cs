@@ -634,11 +634,11 @@ namespace Myelination
 				Pat.Title1 = Names[0];
 				Pat.Title2 = Names[(Names.Length == 1) ? 0 : 1];
 
-				// Both lists are keyed by age in days, so SortedList.Add throws on two folders of
-				// equal age, such as "1w" and "7d". The expanded list always gets every folder.
+				// Both lists are keyed by age in days, then folder name, so folders of equal age,
+				// such as "1w" and "7d", are both listed. The expanded list always gets every folder.
 				if (Limited)
-					Patients.Add(Pat.Age, Pat);
-				PatientsFull.Add(Pat.Age, Pat);
+					Patients.Add(Pat.Age.ToString("D10") + Pat.Dir, Pat);
+				PatientsFull.Add(Pat.Age.ToString("D10") + Pat.Dir, Pat);
 
 				// Check state is keyed by title, so folders with the same title share one check
 				// box. Keys already set true from CheckedItems are kept.

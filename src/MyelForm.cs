@@ -326,9 +326,10 @@ namespace Myelination
 				// Requires an underscore in the name. Without it decode has one element and this
 				// line throws.
 				pat.Title=decode[1];
+				// Keyed by age, then folder name, so cases of equal age are both listed.
 				if (InList)
-					Patients.Add(pat.Age,pat);
-				PatientsFull.Add(pat.Age,pat);
+					Patients.Add(pat.Age.ToString("D10")+pat.Dir,pat);
+				PatientsFull.Add(pat.Age.ToString("D10")+pat.Dir,pat);
 				if(CheckLookup.ContainsKey(pat.Title)==false)
 					CheckLookup[pat.Title]=false;
 				DirectoryInfo[] SerDirs=new DirectoryInfo(di.FullName).GetDirectories("*");

@@ -22,10 +22,11 @@ namespace Myelination.Tests
 		{
 			this.Slices("!3m_Alpha", "Ax T1", "0001");
 			this.Slices("1y_Beta", "Sag T2", "0001");
+			this.Slices("!90d_Epsilon", "Ax T1", "0001");
 
 			this.Start("SeriesOrder=Cor,Sag T2");
 
-			CollectionAssert.AreEqual(new string[] { "Alpha" }, this.ListTexts());
+			CollectionAssert.AreEqual(new string[] { "Alpha", "Epsilon" }, this.ListTexts(), "cases of the same age both listed");
 			string[] Menu = new string[3];
 			for (int i=0; i<3; i++)
 				Menu[i] = ((ContextMenu)this.Get("SeriesMenu")).MenuItems[i].Text;
