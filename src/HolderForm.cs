@@ -984,7 +984,7 @@ namespace Myelination
 		/// Returns the cached series for this patient and series folder, or loads slices 0001 to N,
 		/// where N is the number of .jpg files. A slice is either NNNN.jpg or NNNN-X.jpg, with X a
 		/// level letter. If both exist the plain file wins. A slice number with no file leaves a
-		/// null image. Returns null, without caching, when the folder is missing.
+		/// null image. Returns null, without caching, when the folder is missing or holds no .jpg.
 		/// </summary>
 		private stSeries LoadSeries(stPatient Pat, string SerName)
 		{
@@ -1000,6 +1000,8 @@ namespace Myelination
 			}
 
 			FileInfo[] Files = ThisDir.GetFiles("*.jpg");
+			if (Files.Length == 0)
+				return null;
 
 			progressBar1.Value = 0;
 			progressBar1.Maximum = Files.Length;

@@ -749,7 +749,7 @@ namespace Myelination
 		
 		/// <summary>
 		/// Loads the slices of pane Index from StartupPath\&lt;Dir&gt;\&lt;series&gt;. Returns null
-		/// if the folder is missing.
+		/// if the folder is missing or holds no .jpg.
 		/// </summary>
 		Image[] LoadImageSet(int Index)
 		{
@@ -758,6 +758,8 @@ namespace Myelination
 			if(!dir.Exists)
 				return null;
 			FileInfo[] Files = dir.GetFiles("*.jpg");
+			if(Files.Length==0)
+				return null;
 			progressBar1.Value=0;
 			progressBar1.Maximum=Files.Length;
 			progressBar1.Visible=true;

@@ -18,6 +18,7 @@ namespace Myelination.Tests
 		{
 			this.Slices("!3m_Alpha", "Ax T1", "0001", "0002-A", "0002", "0004-B");
 			this.Slices("!3m_Alpha", "Sag T2", "0001");
+			this.Slices("!3m_Alpha", "Cor T2");
 			this.Note("!3m_Alpha/Ax T1/0001.txt", "slice note");
 			this.Note("!3m_Alpha/Ax T1.txt", "series note");
 			this.Note("3m_Alpha.txt", "case note");
@@ -35,6 +36,8 @@ namespace Myelination.Tests
 			this.SeriesItem("Sag T2").PerformClick();
 			Assert.AreEqual("Alpha/Sag T2/0001", this.Cell(0));
 			Assert.AreEqual("case note", this.NoteText(this.Form.ToolTipAll[0]));
+			this.SeriesItem("Cor T2").PerformClick();
+			Assert.IsNull(this.Cell(0), "a series folder without slices shows nothing");
 		}
 
 		[Test]
