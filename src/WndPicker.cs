@@ -48,6 +48,7 @@ namespace Myelination
 			this.Name = "WndPicker";
 			this.Text = "WndPicker";
 			this.Load += new System.EventHandler(this.WndPicker_Load);
+			this.Paint += new System.Windows.Forms.PaintEventHandler(this.WndPicker_Paint);
 			this.MouseUp += new System.Windows.Forms.MouseEventHandler(this.WndPicker_MouseUp);
 			this.MouseMove += new System.Windows.Forms.MouseEventHandler(this.WndPicker_MouseMove);
 			this.MouseLeave += new System.EventHandler(this.WndPicker_MouseLeave);
@@ -59,6 +60,10 @@ namespace Myelination
 			Redraw( );
 		}
 
+		private void WndPicker_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
+		{
+			Redraw( );
+		}
 
 		private void WndPicker_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
@@ -96,7 +101,7 @@ namespace Myelination
 		{
 			Graphics grfx = Graphics.FromHwnd( this.Handle );
 
-			Pen pen = new Pen( new SolidBrush( Color.Black ), 1 );
+			Pen pen = new Pen( Color.Black, 1 );
 			Brush UnselBrush = new SolidBrush( Color.Gray );
 			Brush SelBrush = new SolidBrush( Color.DarkBlue );
 			Brush NewSelBrush = new SolidBrush( Color.LightBlue );
@@ -127,6 +132,12 @@ namespace Myelination
 					grfx.DrawRectangle( pen, x * 20, y * 20, 20, 20 );
 				}
 			}
+
+			grfx.Dispose( );
+			pen.Dispose( );
+			UnselBrush.Dispose( );
+			SelBrush.Dispose( );
+			NewSelBrush.Dispose( );
 
 		}
 
