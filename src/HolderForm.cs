@@ -1413,8 +1413,8 @@ namespace Myelination
 							MajorRegion = AppMaxRegion;
 						if (PatMode == PatModeEnum.SingleSet)
 						{
-							if (MajorRegion > AppMaxRegion+2-(this.NumX*this.NumY)+Index)
-								MajorRegion = AppMaxRegion+2-(this.NumX*this.NumY)+Index;
+							if (MajorRegion > AppMaxRegion+1-(this.NumX*this.NumY)+Index)
+								MajorRegion = AppMaxRegion+1-(this.NumX*this.NumY)+Index;
 							if (MajorRegion < 65+Index)
 								MajorRegion = 65+Index;
 						}
@@ -1448,8 +1448,12 @@ namespace Myelination
 				}
 			}
 
+			// A level that this series lacks blanks the cell, through the first branch above.
 			if (DispOffset[Index] == -1)
+			{
+				ScrollSet(0, Index);
 				return;
+			}
 
 			if (DispOffset[Index] >= WindowContents[Index].Length)
 			{

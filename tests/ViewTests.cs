@@ -101,10 +101,14 @@ namespace Myelination.Tests
 		public void PresetLevelsStepFromLetterToLetter()
 		{
 			this.MakeCases();
+			this.Slices("!5d_Delta", "Ax T1", "0003-A");
 			this.Start("DisplayMode=3x1", "StartSeries=Ax T1");
 
 			this.Item("MajorRegionsSel").PerformClick();
-			Assert.AreEqual("Alpha/Ax T1/0003-A Gamma/Ax T1/0002-A", this.Cell(1) + " " + this.Cell(2));
+			Assert.AreEqual("Delta/Ax T1/0003-A Alpha/Ax T1/0003-A Gamma/Ax T1/0002-A", this.Cell(0) + " " + this.Cell(1) + " " + this.Cell(2));
+			this.Call("Pics_MouseDown", this.Pics(0), this.Mouse(MouseButtons.Left, 10, 0));
+			this.Call("Pics_MouseMove", this.Pics(0), this.Mouse(MouseButtons.Left, 30, 0));
+			Assert.IsNull(this.Cell(0), "Delta has no level B");
 			this.Call("Pics_MouseDown", this.Pics(1), this.Mouse(MouseButtons.Left, 10, 0));
 			this.Call("Pics_MouseMove", this.Pics(1), this.Mouse(MouseButtons.Left, 30, 0));
 			Assert.AreEqual("Alpha/Ax T1/0005-B Gamma/Ax T1/0004-B", this.Cell(1) + " " + this.Cell(2));
