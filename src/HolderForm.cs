@@ -1845,8 +1845,9 @@ namespace Myelination
 			for (int i=0; i<this.CurPatients.Length; i++)
 			{
 				// Compares references: the same patient object is reselected if it is still
-				// listed, else the first patient.
-				if (this.CurPatients[i] == WasThis)
+				// listed, else the first patient. Positions count as BasePatient does, so in
+				// checked-only mode only checked items.
+				if (this.GetPatientIndex(i) == WasThis)
 				{
 					this.SelectPatient(i);
 					return;
@@ -2454,8 +2455,8 @@ namespace Myelination
 
 		/// <summary>
 		/// Rewrites the ini, copying the listed keys from the file as they stand. Only the checked
-		/// titles come from live state. Keys not in this list, such as LinkSets, are not written
-		/// back.
+		/// titles come from live state. DisplayMode and LinkSets are written only when the file has
+		/// them, as an empty value does not read back as their default.
 		/// </summary>
 		private void SaveOptions()
 		{
@@ -2472,6 +2473,7 @@ namespace Myelination
 			string DispMode="";
 			string StartMode="";
 			string SeriesOrder="";
+			string SLinkSets="";
 			if (OptionsFile.Exists)
 			{
 				StreamReader r = OptionsFile.OpenText();
@@ -2515,6 +2517,9 @@ namespace Myelination
 					if (Exp[0] == "Exception2")
 						Exception2 = Exp[1];
 
+					if (Exp[0] == "LinkSets")
+						SLinkSets = Exp[1];
+
 
 
 
@@ -2534,7 +2539,8 @@ namespace Myelination
 			StreamWriter w = OptionsFile.CreateText();
 			w.WriteLine("Title="+STitle);
 
-			w.WriteLine("DisplayMode="+DispMode);
+			if (DispMode != "")
+				w.WriteLine("DisplayMode="+DispMode);
 			w.WriteLine("StartMode="+StartMode);
             
 			w.WriteLine("ListMode="+ListMode);
@@ -2546,6 +2552,8 @@ namespace Myelination
 			w.WriteLine("CheckedItems="+ChItems);
 			w.WriteLine("SeriesOrder="+SeriesOrder);
 			w.WriteLine("AltList="+SAltList);
+			if (SLinkSets != "")
+				w.WriteLine("LinkSets="+SLinkSets);
 
 			w.WriteLine("Exception1="+Exception1);
 			w.WriteLine("Exception2="+Exception2);

@@ -29,6 +29,19 @@ namespace Myelination.Tests
 		}
 
 		[Test]
+		public void OptionsFileRewrittenOnACheckAppliesAgain()
+		{
+			this.MakeCases();
+			this.Start("ListMode=Checked", "StartSeries=Ax T1", "LinkSets=0");
+			this.List.Items[1].Checked = true;
+
+			this.Item("RevertForm").PerformClick();
+			Assert.AreEqual("&Window: 3x2", this.Item("WindowMode").Text);
+			Assert.IsFalse(this.Form.LinkSets);
+			Assert.AreEqual("Alpha/Ax T1/0001", this.Cell(0));
+		}
+
+		[Test]
 		public void RevertResetsTheOptionsAndAppliesTheFileAgain()
 		{
 			this.MakeCases();
