@@ -308,9 +308,9 @@ namespace Myelination
 				if(Exception2=="1")
 					InList^=HashON;
 				string Age=decode[0];
-				Age=Age.TrimEnd(new char[]{'d','w','m'});
+				Age=Age.TrimEnd(new char[]{'d','w','m','y'});
 				// Throws FormatException if anything other than digits is left before the
-				// underscore after trimming d, w and m.
+				// underscore after trimming d, w, m and y.
 				int AgeVal=int.Parse(Age);
 				int AgeMult=0;
 				// Reduces decode[0] to its last character, the unit. For example, "3w" gives 3 × 7
