@@ -1161,7 +1161,7 @@ namespace Myelination
 			{
 				int offs = -PickWnd.Top;
 				PickWnd.Top = 0;
-				System.Windows.Forms.Cursor.Position.Offset(0, offs);
+				System.Windows.Forms.Cursor.Position = new Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y+offs);
 			}
 		}
 
@@ -2182,6 +2182,7 @@ namespace Myelination
 				else
 					g.DrawString(WindowContents[DestNum].Patient.Title2 + " - " + CurSeries[DestNum] + "\n" + (TrueX+1) + "/" + WindowContents[DestNum].Length+ ", " + (char)(WindowContents[DestNum].Regions[TrueX]), font, TextBrush, 0, 0);
 			}
+			font.Dispose();
 		}
 
 		private void LoadOptions()

@@ -80,7 +80,7 @@ namespace Myelination
 		public ToolTipForm[] ToolTipAll;
 		bool Bitch = false;
 		// For display configuration
-		private string[] Exception1List;
+		private string[] Exception1List = new string[0];
 		private string Exception2;
 		private string AllowedHash;
 		private string SeriesOrder = "";
@@ -1234,6 +1234,7 @@ namespace Myelination
 			else
 				g.DrawString(NewPatient[i].Title + " - " + NewSeries[i] + "\n" + (DI+1) + "/" + PicList[i].Length + ", " + (char)(PicRegions[i][DI]),
 					fontN, TextBrush, 0, 0);
+			fontN.Dispose();
 		}
 
 		private void Pics_LostFocus(object sender, System.EventArgs e)
