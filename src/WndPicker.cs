@@ -62,7 +62,12 @@ namespace Myelination
 
 		private void WndPicker_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
 		{
-			Redraw( );
+			// Redraw sets the size, which a window manager that keeps windows wider answers with a
+			// paint of the strip right of the grid alone; that strip needs no grid.
+			if( e.ClipRectangle.Left < 101 )
+			{
+				Redraw( );
+			}
 		}
 
 		private void WndPicker_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)

@@ -120,15 +120,23 @@ namespace Myelination.Tests
 			this.MakeCases();
 			this.Start("StartSeries=Ax T1");
 
+			// A picker away from the pointer, which would close it on leaving, draws its grid once shown.
+			using (WndPicker Shown = new WndPicker(this.Form))
+			{
+				Shown.StartPosition = FormStartPosition.Manual;
+				Shown.Location = new Point(40, 40);
+				Shown.Show();
+				this.Pump(500);
+				using (Bitmap Shot = new Bitmap(1, 1))
+				{
+					using (Graphics g = Graphics.FromImage(Shot))
+						g.CopyFromScreen(Shown.Left + 10, Shown.Top + 10, 0, 0, new Size(1, 1));
+					Assert.AreEqual(Color.LightBlue.ToArgb(), Shot.GetPixel(0, 0).ToArgb());
+				}
+			}
+
 			this.Item("WindowMode").PerformClick();
 			WndPicker Picker = (WndPicker)this.Get("PickWnd");
-			this.Pump(500);
-			using (Bitmap Shot = new Bitmap(1, 1))
-			{
-				using (Graphics g = Graphics.FromImage(Shot))
-					g.CopyFromScreen(Picker.Left + 10, Picker.Top + 10, 0, 0, new Size(1, 1));
-				Assert.AreEqual(Color.LightBlue.ToArgb(), Shot.GetPixel(0, 0).ToArgb(), "the shown picker draws the grid");
-			}
 			MethodInfo Move = typeof(WndPicker).GetMethod("WndPicker_MouseMove", BindingFlags.NonPublic | BindingFlags.Instance);
 			MethodInfo Up = typeof(WndPicker).GetMethod("WndPicker_MouseUp", BindingFlags.NonPublic | BindingFlags.Instance);
 			Move.Invoke(Picker, new object[] { Picker, new MouseEventArgs(MouseButtons.None, 0, 45, 5, 0) });
