@@ -55,6 +55,20 @@ namespace Myelination
 			get { return true; }
 		}
 
+		/// <summary>
+		/// A popup without a caption: the window manager does not take the note as a window of
+		/// its own, so showing it does not move the focus away from HolderForm.
+		/// </summary>
+		protected override CreateParams CreateParams
+		{
+			get
+			{
+				CreateParams Params = base.CreateParams;
+				Params.Style |= unchecked((int)0x80000000);
+				return Params;
+			}
+		}
+
 		public void SetText(string Text)
 		{
 			this.NoteText.Text = Text;
