@@ -78,7 +78,7 @@ namespace Myelination
 		int[] LastRegion;
 		public ToolTipForm ToolTip;
 		public ToolTipForm[] ToolTipAll;
-		bool Bitch = false;
+		bool IsSplitPane = false;
 		// For display configuration
 		private string[] Exception1List = new string[0];
 		private string Exception2;
@@ -469,12 +469,12 @@ namespace Myelination
 
 		/// <summary>
 		/// Lays out one grid cell and fits pane i inside it, keeping the image aspect ratio. The
-		/// patient list height is left at the top, or at the bottom when Bitch is set.
+		/// patient list height is left at the top, or at the bottom when IsSplitPane is set.
 		/// </summary>
 		void ResizeBox(int x, int y, Image im)
 		{
 			int BarStFix, BarEndFix;
-			if(Bitch)
+			if(IsSplitPane)
 			{
 				BarStFix = 0;
 				BarEndFix = PatientList.Height;
@@ -544,7 +544,7 @@ namespace Myelination
 			ToolTipAll[i].Height=(int)(PicsFake[i].Height/3)-3;
 			// Shortens the first pane's comment box by the arrow height so it does not cover
 			// GoLeft and GoRight.
-			if(i==0) ToolTipAll[i].Height-=((ClientRectangle.Height-(Bitch?0:PatientList.Top+PatientList.Height)-(Bitch?PatientList.Height:0))/NumY)/25;
+			if(i==0) ToolTipAll[i].Height-=((ClientRectangle.Height-(IsSplitPane?0:PatientList.Top+PatientList.Height)-(IsSplitPane?PatientList.Height:0))/NumY)/25;
 			ToolTipAll[i].UpdateFont();
 		}
 
@@ -594,24 +594,24 @@ namespace Myelination
 		{
 			// The snapshot is needed because pane i may be overwritten before pane j reads from it
 			// in the same pass.
-			Image[][] tp1=new Image[25][];
-			int[][] tp2=new int[25][];
-			string[][] tp3=new string[25][];
-			string[] tps = new string[25];
-			stPatient[] tpp = new stPatient[25];
-			CurSeries.CopyTo(tps, 0);
-			CurPatient.CopyTo(tpp, 0);
+			Image[][] OldImages=new Image[25][];
+			int[][] OldRegions=new int[25][];
+			string[][] OldTips=new string[25][];
+			string[] OldSeries = new string[25];
+			stPatient[] OldPatients = new stPatient[25];
+			CurSeries.CopyTo(OldSeries, 0);
+			CurPatient.CopyTo(OldPatients, 0);
 			int i;
 			for(i=0; i<NumY*NumX; i++)
 			{
 				if(PicList[i]!=null)
 				{
-					tp1[i]=new Image[PicList[i].Length];
-					tp2[i]=new int[PicList[i].Length];
-					tp3[i]=new string[PicList[i].Length];
-					PicList[i].CopyTo(tp1[i],0);
-					PicRegions[i].CopyTo(tp2[i],0);
-					PicTips[i].CopyTo(tp3[i],0);
+					OldImages[i]=new Image[PicList[i].Length];
+					OldRegions[i]=new int[PicList[i].Length];
+					OldTips[i]=new string[PicList[i].Length];
+					PicList[i].CopyTo(OldImages[i],0);
+					PicRegions[i].CopyTo(OldRegions[i],0);
+					PicTips[i].CopyTo(OldTips[i],0);
 				}
 			}
 			for(i=0; i<NumY*NumX; i++)
@@ -620,7 +620,7 @@ namespace Myelination
 				{
 					if(CurPatient[i]==null || !NewPatient[i].Eq(CurPatient[i]) || NewSeries[i]!=CurSeries[i])
 					{
-						// New Series A-S-C crap
+						// A new series: its plane (ax, sag or cor) from its name.
 						SerType[i] = SerTypeEn.None;
 						// Later matches win: capitalised names override lowercase ones, and "cor"
 						// overrides "sag" and "ax" when a name contains more than one.
@@ -633,16 +633,16 @@ namespace Myelination
 						int j;
 						for(j=0; j<NumY*NumX; j++)
 						{
-							if(tp1[j]!=null && tpp[j]!=null && NewPatient[i].Eq(tpp[j]) && NewSeries[i]==tps[j])
+							if(OldImages[j]!=null && OldPatients[j]!=null && NewPatient[i].Eq(OldPatients[j]) && NewSeries[i]==OldSeries[j])
 							{
 								CurPatient[i] = NewPatient[i];
 								CurSeries[i] = NewSeries[i];
-								PicList[i]=new Image[tp1[j].Length];
-								tp1[j].CopyTo(PicList[i],0);
-								PicRegions[i]=new int[tp1[j].Length];
-								tp2[j].CopyTo(PicRegions[i],0);
-								PicTips[i]=new string[tp1[j].Length];
-								tp3[j].CopyTo(PicTips[i],0);
+								PicList[i]=new Image[OldImages[j].Length];
+								OldImages[j].CopyTo(PicList[i],0);
+								PicRegions[i]=new int[OldImages[j].Length];
+								OldRegions[j].CopyTo(PicRegions[i],0);
+								PicTips[i]=new string[OldImages[j].Length];
+								OldTips[j].CopyTo(PicTips[i],0);
 
 								DispOffset[i]=DispOffset[j];
 								// An offset of -1 is taken over from another pane with the same
@@ -668,14 +668,14 @@ namespace Myelination
 				}
 			}
 
-			Image[] nF;
+			Image[] SharedSet;
 			// In SingleSet mode the set is loaded once, for pane 0, and the same Image array is
 			// shared by every pane. Only regions and tips are copied per pane.
 			if(PatMode==PatModeEnum.SingleSet && NewSeries[0]!="" && NewPatient[0]!=null && 
 				(NewSeries[0]!=CurSeries[0] || CurPatient[0]==null || !NewPatient[0].Eq(CurPatient[0])))
-					nF=LoadImageSet(0);
+					SharedSet=LoadImageSet(0);
 			else
-				nF=null;
+				SharedSet=null;
 			for(i=0; i<NumY*NumX; i++)
 			{
 				if(NewSeries[i]=="" || NewPatient[i]==null)
@@ -693,8 +693,8 @@ namespace Myelination
 					CurSeries[i]=NewSeries[i];
 					if(PatMode==PatModeEnum.SingleSet)
 					{
-						PicList[i]=nF;
-						if(nF==null)
+						PicList[i]=SharedSet;
+						if(SharedSet==null)
 						{
 							PicList[i]=null;
 							PicTips[i]=null;
@@ -915,7 +915,7 @@ namespace Myelination
 				ToolTip.Top=TempPoint.Y+2*PicsFake[WhichBox].Height/3+2;
 				ToolTip.Width=PicsFake[WhichBox].Width-4;
 				ToolTip.Height=(int)(PicsFake[WhichBox].Height/3)-3;
-				if(WhichBox==0) ToolTip.Height-=((ClientRectangle.Height-(Bitch?0:PatientList.Top+PatientList.Height)-(Bitch?PatientList.Height:0))/NumY)/25;
+				if(WhichBox==0) ToolTip.Height-=((ClientRectangle.Height-(IsSplitPane?0:PatientList.Top+PatientList.Height)-(IsSplitPane?PatientList.Height:0))/NumY)/25;
 				ToolTip.SetText(PicTips[WhichBox][DI]);
 				ToolTip.UpdateFont();
 			}
@@ -962,7 +962,7 @@ namespace Myelination
 				BasePatient=PatientList.SelectedIndices[0];
 			
 			// Linked forms follow the same selection.
-			if(Bitch)
+			if(IsSplitPane)
 				OrigForm.SelectPatient(BasePatient);
 
 			if(SplitForm!=null)
@@ -1150,7 +1150,7 @@ namespace Myelination
 			if(sender == GoLeft)
 				if(PatMode==PatModeEnum.SingleSeries)
 			{
-				if(Bitch)
+				if(IsSplitPane)
 					OrigForm.GoLeft_Click(sender, e);
 				if(SplitForm!=null)
 					SplitForm.GoLeft_Click(sender, e);
@@ -1159,14 +1159,14 @@ namespace Myelination
 
 		public void GoRight_Click(object sender, System.EventArgs e)
 		{
-			int iTemp;
+			int PatientCount;
 			if(ListMode==ListModeEnum.CheckedOnly)
-				iTemp=PatientList.CheckedIndices.Count;
+				PatientCount=PatientList.CheckedIndices.Count;
 			else
-				iTemp=PatientList.Items.Count;
+				PatientCount=PatientList.Items.Count;
 			if(PatMode==PatModeEnum.SingleSeries)
-				iTemp -= NumX*NumY-1;
-			if(BasePatient >= iTemp-1) return;
+				PatientCount -= NumX*NumY-1;
+			if(BasePatient >= PatientCount-1) return;
 			BasePatient++;
 			SetNewSets();
 			Application.DoEvents();
@@ -1174,17 +1174,17 @@ namespace Myelination
 			if(sender == GoRight)
 				if(PatMode==PatModeEnum.SingleSeries)
 			{
-				if(Bitch)
+				if(IsSplitPane)
 					OrigForm.GoRight_Click(sender, e);
 				if(SplitForm!=null)
 					SplitForm.GoRight_Click(sender, e);
 			}
 		}
 
-		public void EnableBitch(MyelForm OrigFrm)
+		public void EnableSplitPane(MyelForm OrigFrm)
 		{
 			OrigForm=OrigFrm;
-			Bitch=true;
+			IsSplitPane=true;
 			PatientList.Dock=DockStyle.Bottom;
 			progressBar1.Dock=DockStyle.Top;
 			ResizeBoxes();
@@ -1216,8 +1216,8 @@ namespace Myelination
 			if(DI==-1) return;
 			if(PicList[i][DI]==null) return;
 			Graphics g=e.Graphics;
-			int BarStFix=Bitch?0:(PatientList.Top+PatientList.Height);
-			int BarEndFix=Bitch?PatientList.Height:0;
+			int BarStFix=IsSplitPane?0:(PatientList.Top+PatientList.Height);
+			int BarEndFix=IsSplitPane?PatientList.Height:0;
 			float xBase=this.ClientRectangle.Width/NumX;
 			float yBase=(ClientRectangle.Height-BarStFix-BarEndFix)/NumY;
 			float scalefac=((float)(Pics[i].Image.Width))/((float)(Pics[i].Image.Height));
@@ -1302,7 +1302,7 @@ namespace Myelination
 					ToolTipAll[i].Top=TempPoint.Y+2*PicsFake[i].Height/3+2;
 					ToolTipAll[i].Width=PicsFake[i].Width-4;
 					ToolTipAll[i].Height=(int)(PicsFake[i].Height/3)-3;
-					if(i==0) ToolTipAll[i].Height-=((ClientRectangle.Height-(Bitch?0:PatientList.Top+PatientList.Height)-(Bitch?PatientList.Height:0))/NumY)/25;
+					if(i==0) ToolTipAll[i].Height-=((ClientRectangle.Height-(IsSplitPane?0:PatientList.Top+PatientList.Height)-(IsSplitPane?PatientList.Height:0))/NumY)/25;
 				}
 				ResizeBoxes();
 			}
@@ -1319,22 +1319,22 @@ namespace Myelination
 			FileInfo info=new FileInfo("Myelination.ini");
 			if(!info.Exists) return;
 			StreamReader sr=info.OpenText();
-			string cock;
-			while((cock = sr.ReadLine()) != null)
+			string Line;
+			while((Line = sr.ReadLine()) != null)
 			{
-				string[] sme = cock.Split(new char[]{'='});
-				if(sme[0]=="Hash") AllowedHash=sme[1];
-				if(sme[0]=="Exception1") Exception1List=sme[1].Split(new char[]{','});
-				if(sme[0]=="Exception2") Exception2=sme[1];
-				if(sme[0]=="CheckedItems")
+				string[] Exp = Line.Split(new char[]{'='});
+				if(Exp[0]=="Hash") AllowedHash=Exp[1];
+				if(Exp[0]=="Exception1") Exception1List=Exp[1].Split(new char[]{','});
+				if(Exp[0]=="Exception2") Exception2=Exp[1];
+				if(Exp[0]=="CheckedItems")
 				{
-					string[] TempSplit = sme[1].Split(new char[]{'|'});
+					string[] TempSplit = Exp[1].Split(new char[]{'|'});
 					foreach(string x in TempSplit)
 						if(x!="") CheckLookup[x]=true;
 				}
-				if(sme[0]=="SeriesOrder")
+				if(Exp[0]=="SeriesOrder")
 				{
-					SeriesOrder=sme[1];
+					SeriesOrder=Exp[1];
 				}
 			}
 			sr.Close();
@@ -1359,27 +1359,27 @@ namespace Myelination
 			if(info.Exists)
 				{
 				StreamReader sr=info.OpenText();
-				string cock;
-				while((cock = sr.ReadLine()) != null)
+				string Line;
+				while((Line = sr.ReadLine()) != null)
 					{
-					string[] sme = cock.Split(new char[]{'='});
-					if(sme[0]=="Hash") HashKey=sme[1];
-					if(sme[0]=="Title") Title=sme[1];
-					if(sme[0]=="ListMode") ListMode=sme[1];
+					string[] Exp = Line.Split(new char[]{'='});
+					if(Exp[0]=="Hash") HashKey=Exp[1];
+					if(Exp[0]=="Title") Title=Exp[1];
+					if(Exp[0]=="ListMode") ListMode=Exp[1];
 					// The file key is "SeriesMode", although the value is held in PatMode.
-					if(sme[0]=="SeriesMode") PatMode=sme[1];
-					if(sme[0]=="StartSeries") StartSer=sme[1];
-					if(sme[0]=="DisplayMode") DisplayMode=sme[1];
-					if(sme[0]=="StartMode") StartMode=sme[1];
-					if(sme[0]=="SeriesOrder") SeriesOrder=sme[1];
-					if(sme[0]=="Exception1") Exception1=sme[1];
-					if(sme[0]=="Exception2") Exception2=sme[1];
+					if(Exp[0]=="SeriesMode") PatMode=Exp[1];
+					if(Exp[0]=="StartSeries") StartSer=Exp[1];
+					if(Exp[0]=="DisplayMode") DisplayMode=Exp[1];
+					if(Exp[0]=="StartMode") StartMode=Exp[1];
+					if(Exp[0]=="SeriesOrder") SeriesOrder=Exp[1];
+					if(Exp[0]=="Exception1") Exception1=Exp[1];
+					if(Exp[0]=="Exception2") Exception2=Exp[1];
 				}
 				sr.Close();
 			}
-			foreach(object ha in CheckLookup.Keys)
-				if((bool)CheckLookup[ha])
-				CheckedItems += ha + "|";
+			foreach(object Key in CheckLookup.Keys)
+				if((bool)CheckLookup[Key])
+				CheckedItems += Key + "|";
 			StreamWriter sw=info.CreateText();
 			sw.WriteLine("Title="+Title);
 			sw.WriteLine("DisplayMode="+DisplayMode);
@@ -1400,12 +1400,12 @@ namespace Myelination
 			// Copies the keys first, because changing a Hashtable while it is being enumerated
 			// throws.
 			string[] keys=new string[CheckLookup.Keys.Count];
-			int mindfuck=0;
-			foreach(object ha in CheckLookup.Keys)
-				keys[mindfuck++]=(string)ha;
-			mindfuck=0;
-			for(;mindfuck<keys.Length;mindfuck++)
-				CheckLookup[keys[mindfuck]]=false;
+			int KeyIndex=0;
+			foreach(object Key in CheckLookup.Keys)
+				keys[KeyIndex++]=(string)Key;
+			KeyIndex=0;
+			for(;KeyIndex<keys.Length;KeyIndex++)
+				CheckLookup[keys[KeyIndex]]=false;
 			
 			SaveOptions();
 
