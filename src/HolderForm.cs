@@ -17,8 +17,8 @@ namespace Myelination
 
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.MainMenu mainMenu1;
-		private System.Windows.Forms.MenuItem menuItem1;
-		private System.Windows.Forms.MenuItem menuItem11;
+		private System.Windows.Forms.MenuItem FileMenu;
+		private System.Windows.Forms.MenuItem OptionsMenu;
 		private System.Windows.Forms.MenuItem FullList;
 		private System.Windows.Forms.MenuItem LimitedList;
 		private System.Windows.Forms.MenuItem CheckedOnly;
@@ -265,7 +265,7 @@ namespace Myelination
 			this.components = new System.ComponentModel.Container();
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(HolderForm));
 			this.mainMenu1 = new System.Windows.Forms.MainMenu(this.components);
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.FileMenu = new System.Windows.Forms.MenuItem();
 			this.Exit = new System.Windows.Forms.MenuItem();
 			this.PatientListSel = new System.Windows.Forms.MenuItem();
 			this.FullList = new System.Windows.Forms.MenuItem();
@@ -280,7 +280,7 @@ namespace Myelination
 			this.SingleComments = new System.Windows.Forms.MenuItem();
 			this.MultiComments = new System.Windows.Forms.MenuItem();
 			this.WholeComments = new System.Windows.Forms.MenuItem();
-			this.menuItem11 = new System.Windows.Forms.MenuItem();
+			this.OptionsMenu = new System.Windows.Forms.MenuItem();
 			this.MajorRegionsSel = new System.Windows.Forms.MenuItem();
 			this.LinkSetsSel = new System.Windows.Forms.MenuItem();
 			this.AltNamesSel = new System.Windows.Forms.MenuItem();
@@ -301,27 +301,27 @@ namespace Myelination
 			// mainMenu1
 			// 
 			this.mainMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.menuItem1,
+																					  this.FileMenu,
 																					  this.PatientListSel,
 																					  this.DisplayMode,
 																					  this.CommentModeItem,
-																					  this.menuItem11,
+																					  this.OptionsMenu,
 																					  this.WindowMode,
 																					  this.ClearChecked,
 																					  this.RevertForm});
 			// 
-			// menuItem1
+			// FileMenu
 			// 
-			this.menuItem1.Index = 0;
-			this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.FileMenu.Index = 0;
+			this.FileMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					  this.Exit});
-			this.menuItem1.Text = "&File";
+			this.FileMenu.Text = "&File";
 			// 
 			// Exit
 			// 
 			this.Exit.Index = 0;
 			this.Exit.Text = "E&xit";
-			this.Exit.Click += new System.EventHandler(this.menuItem2_Click);
+			this.Exit.Click += new System.EventHandler(this.Exit_Click);
 			// 
 			// PatientListSel
 			// 
@@ -424,14 +424,14 @@ namespace Myelination
 			this.WholeComments.Text = "Show Whole Comments Only";
 			this.WholeComments.Click += new System.EventHandler(this.WholeComments_Click);
 			// 
-			// menuItem11
+			// OptionsMenu
 			// 
-			this.menuItem11.Index = 4;
-			this.menuItem11.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.OptionsMenu.Index = 4;
+			this.OptionsMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.MajorRegionsSel,
 																					   this.LinkSetsSel,
 																					   this.AltNamesSel});
-			this.menuItem11.Text = "&Options";
+			this.OptionsMenu.Text = "&Options";
 			// 
 			// MajorRegionsSel
 			// 
@@ -456,7 +456,7 @@ namespace Myelination
 			// 
 			this.WindowMode.Index = 5;
 			this.WindowMode.Text = "&Window: 3x2";
-			this.WindowMode.Click += new System.EventHandler(this.menuItem16_Click);
+			this.WindowMode.Click += new System.EventHandler(this.WindowMode_Click);
 			// 
 			// ClearChecked
 			// 
@@ -941,8 +941,8 @@ namespace Myelination
 					else
 						PatientList.Items.Add(Pat.Title2);
 
-					CurPatients[(int)j] = Pat;
-					PatientList.Items[(int)j].Checked = (bool)(CheckLookup[Pat.Title]);
+					CurPatients[j] = Pat;
+					PatientList.Items[j].Checked = (bool)(CheckLookup[Pat.Title]);
 
 					j++;
 				}
@@ -1008,25 +1008,25 @@ namespace Myelination
 
 			progressBar1.Visible = true;
 
-			stSeries Treat = new stSeries();
-			Treat.SeriesName = SerName;
-			Treat.PatientName = Pat.Dir;
-			Treat.Patient = Pat;
-			Treat.Length = Files.Length;
+			stSeries ThisSeries = new stSeries();
+			ThisSeries.SeriesName = SerName;
+			ThisSeries.PatientName = Pat.Dir;
+			ThisSeries.Patient = Pat;
+			ThisSeries.Length = Files.Length;
 
-			Treat.Images = new System.Drawing.Image[Treat.Length];
-			Treat.Regions = new int[Treat.Length];
-			Treat.Tips = new string[Treat.Length];
-			Treat.MaxRegion = 0;
+			ThisSeries.Images = new System.Drawing.Image[ThisSeries.Length];
+			ThisSeries.Regions = new int[ThisSeries.Length];
+			ThisSeries.Tips = new string[ThisSeries.Length];
+			ThisSeries.MaxRegion = 0;
 
 			// Cached before loading, so any later request for this key returns this object.
-			ImLookup[Key] = Treat;
+			ImLookup[Key] = ThisSeries;
 
 			// Caption order for each slice: its own .txt, else the series .txt in the patient
 			// folder, else the patient .txt in the root, named without "!". The series file
 			// replaces the patient file entirely.
 			string GlobCaption = "";
-			string PatName = Treat.PatientName;
+			string PatName = ThisSeries.PatientName;
 			if (PatName[0] == '!')
 				PatName = PatName.TrimStart(new char[]{'!'});
 			FileInfo PatCommFile = new FileInfo(Application.StartupPath +"/"+PatName+".txt");
@@ -1038,7 +1038,7 @@ namespace Myelination
 			}
 
 				
-			FileInfo CommentFile = new FileInfo(Application.StartupPath + "/" + Treat.PatientName + "/" + Treat.SeriesName + ".txt");
+			FileInfo CommentFile = new FileInfo(Application.StartupPath + "/" + ThisSeries.PatientName + "/" + ThisSeries.SeriesName + ".txt");
   			if (CommentFile.Exists)
 			{  
 				StreamReader r = CommentFile.OpenText();
@@ -1047,22 +1047,22 @@ namespace Myelination
 
 			}
 
-			for (int i=1; i<=Treat.Length; i++)
+			for (int i=1; i<=ThisSeries.Length; i++)
 			{
 				FileInfo t = new FileInfo(FullPath+"/"+i.ToString("D4")+".jpg");
 				if (t.Exists)
 				{
 					// Image.FromFile keeps the file open while the image lives, and cached images
 					// stay for the life of the form.
-					Treat.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"/"+i.ToString("D4")+".jpg");
-					Treat.Regions[i-1] = 0;
-					Treat.Tips[i-1] = GlobCaption;
+					ThisSeries.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"/"+i.ToString("D4")+".jpg");
+					ThisSeries.Regions[i-1] = 0;
+					ThisSeries.Tips[i-1] = GlobCaption;
 
 					CommentFile = new FileInfo(FullPath+"/"+i.ToString("D4")+".txt");
   					if (CommentFile.Exists)
 					{  
 						StreamReader r = CommentFile.OpenText();
-  						Treat.Tips[i-1] = r.ReadToEnd();
+  						ThisSeries.Tips[i-1] = r.ReadToEnd();
 						r.Close();
 
 					}
@@ -1079,16 +1079,16 @@ namespace Myelination
 
 						if (CommentFile.Exists)
 						{
-							Treat.MaxRegion = j;
-							Treat.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"/"+i.ToString("D4")+"-"+j+".jpg");
-							Treat.Regions[i-1] = j;
-							Treat.Tips[i-1] = GlobCaption;
+							ThisSeries.MaxRegion = j;
+							ThisSeries.Images[i-1] = System.Drawing.Image.FromFile(FullPath+"/"+i.ToString("D4")+"-"+j+".jpg");
+							ThisSeries.Regions[i-1] = j;
+							ThisSeries.Tips[i-1] = GlobCaption;
 
 							CommentFile = new FileInfo(FullPath+"/"+i.ToString("D4")+"-"+j+".txt");
 							if (CommentFile.Exists)
 							{  
 								StreamReader r = CommentFile.OpenText();
-								Treat.Tips[i-1] = r.ReadToEnd();
+								ThisSeries.Tips[i-1] = r.ReadToEnd();
 								r.Close();
 
 							}
@@ -1102,7 +1102,7 @@ namespace Myelination
 
 
 			progressBar1.Visible = false;
-            return Treat;
+            return ThisSeries;
 		}
 
 
@@ -1150,7 +1150,7 @@ namespace Myelination
 
 
 
-		private void menuItem16_Click(object sender, System.EventArgs e)
+		private void WindowMode_Click(object sender, System.EventArgs e)
 		{
 
 			PickWnd = new WndPicker(this);
@@ -1185,7 +1185,7 @@ namespace Myelination
 			SetNewSets();
 		}
 
-		private void menuItem2_Click(object sender, System.EventArgs e)
+		private void Exit_Click(object sender, System.EventArgs e)
 		{
 			Application.Exit();
 		}
@@ -1253,7 +1253,7 @@ namespace Myelination
 				for (int i=1; i<25; i++)
 					CurSeries[i] = "";
 
-			PatMode = (PatModeEnum)NewMode;
+			PatMode = NewMode;
 
 			SetNewSets();
 
@@ -1300,7 +1300,7 @@ namespace Myelination
 				ClearChecked.Visible = true;
 			}
 
-			ListMode = (ListModeEnum)NewMode;
+			ListMode = NewMode;
 
 			// CheckHack covers the check-box toggle, so any ItemCheck it raises is ignored.
 			CheckHack = true;
@@ -2157,7 +2157,7 @@ namespace Myelination
 			float Width = this.ClientRectangle.Width/NumX;
 			float Height = (this.ClientRectangle.Height-TopOffset-LowerOffset)/NumY;
 
-			float ImageAspect = (float)Pics[DestNum].Image.Width / (float)Pics[DestNum].Image.Height;;
+			float ImageAspect = (float)Pics[DestNum].Image.Width / (float)Pics[DestNum].Image.Height;
 			float Aspect = ImageAspect/(Width/Height);
 
 			System.Drawing.Font font;
@@ -2238,7 +2238,7 @@ namespace Myelination
 						SetListMode(ListModeEnum.FullList);
 					if ((Exp[1]== "Limited")||(Exp[1]=="Standard"))
 						SetListMode(ListModeEnum.LimitedList);
-					if ((Exp[1]== "Checked")||(Exp[1]=="Checked"))
+					if (Exp[1] == "Checked")
 						SetListMode(ListModeEnum.CheckedOnly);
 				}
 
@@ -2315,9 +2315,9 @@ namespace Myelination
 				if (Exp[0] == "CheckedItems")
 				{
 					string[] ChItems = Exp[1].Split(new char[]{'|'});
-					foreach (string treat in ChItems)
-						if (treat != "")
-							this.CheckLookup[treat] = true;
+					foreach (string CheckedTitle in ChItems)
+						if (CheckedTitle != "")
+							this.CheckLookup[CheckedTitle] = true;
 							
 				}
 
