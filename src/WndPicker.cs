@@ -11,17 +11,17 @@ namespace Myelination
 
 		// Constructor
 
-		public WndPicker( HolderForm tpf )
+		public WndPicker( HolderForm ParForm )
 		{
 			this.ShowInTaskbar = false;
 			this.TopMost = true;
 			// Proposed starts equal to current, so before any mouse move the current area draws in
 			// the proposed colour.
-			this.NewX = this.CurX = tpf.NumX;
-			this.NewY = this.CurY = tpf.NumY;
+			this.NewX = this.CurX = ParForm.NumX;
+			this.NewY = this.CurY = ParForm.NumY;
 			InitializeComponent();
 
-			this.ParForm = tpf;
+			this.ParForm = ParForm;
 		}
 
 
